@@ -1,0 +1,13 @@
+/*
+ * Bundles receipt counts and money totals into one immutable value.
+ */
+using System.Drawing.Printing;
+using System.Text.Json;
+using System.Windows.Forms;
+
+namespace Valdevel.Print;
+
+/// <summary>
+/// Record equality: summaries with equal fields compare equal.
+/// </summary>
+public record ReceiptSummary(int Sales, decimal SalesAmount, int Returns, decimal ReturnAmount, int Pending, int Attention);
