@@ -284,7 +284,7 @@ public sealed class WorkspaceTabs : TabControl
     /// </summary>
     protected override void WndProc(ref Message m)
     {
-        if (m.Msg == 0x1328) { m.Result = 1; return; }
+        if (m.Msg == 0x1328) { m.Result = (IntPtr)1; return; }
         base.WndProc(ref m);
     }
 
