@@ -11,7 +11,7 @@ namespace Valdevel.Print;
 /// <summary>
 /// Available false marks a device in use elsewhere, and UsedBy is the text shown in its tooltip.
 /// </summary>
-public sealed record DeviceChoice(int Id, string Name, bool Selected, bool Available, string UsedBy);
+public sealed record DeviceChoice(int Id, string Name, bool Selected, bool Available = true, string UsedBy = "");
 
 /// <summary>Devices in their own scroll area; selecting stays available below long lists.</summary>
 public sealed class DevicePicker : FlowLayoutPanel

@@ -40,6 +40,17 @@ public sealed partial class Kkm : IDisposable
 
     public event Action? Changed;
 
+    public Kkm(Api api, Config config, Action<string> status)
+    {
+        this.api = api;
+        this.config = config;
+        this.status = status;
+        timer = new() { Interval = 4000 };
+        timer.Tick += Tick;
+        account = config.AccountId;
+        selected = config.CashboxId;
+    }
+
     public string? LastError { get; private set; }
     public string? ShiftState { get; private set; }
 
@@ -1058,6 +1069,23 @@ public sealed partial class Kkm : IDisposable
         catch (Exception ex) { report.Error = "Z-отчёт: " + ex.Message; }
         SaveZ(report);
     }
+    public async Task RecoverZReports()
+    {
+        foreach (var report in Reports().Where(r => r.Data == null).ToList())
+        {
+            try
+            {
+                if (await Call("zreport", new { ShiftNumber = report.Shift }) is not JsonObject data) continue;
+                report.Data = data;
+                report.State = "READY";
+                report.Error = "";
+            }
+            catch (KkmException ex) { report.Error = ex.Message; }
+            SaveZ(report);
+        }
+        foreach (var report in Reports().Where(r => r.State == "READY").ToList()) TryPrintZ(report);
+    }
+
     public Task PrintLastZReport()
     {
         if (!CanPrintZReport) return Task.CompletedTask;

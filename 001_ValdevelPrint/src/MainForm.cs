@@ -210,7 +210,7 @@ public sealed class MainForm : Form {
   // Retry works on exactly one selected row, taking the id from its first column. It refuses while
   // a local result for that job is still waiting to be uploaded, then asks for confirmation before
   // asking the server to requeue.
-  tabs.TabPages.Add(queuePage);var q=new FlowLayoutPanel{Dock=DockStyle.Top,Height=58};q.Controls.Add(Button("Обновить",async(_,_)=>{try{await RefreshQueue();}catch(Exception e){status.Text=e.Message;}}));q.Controls.Add(Button("Повторить прерванную печать",async(_,_)=>{if(busy||queue.SelectedItems.Count!=1)return;var id=long.Parse(queue.SelectedItems[0].Text);if(results.Any(r=>r.Id==id)){status.Text="Дождитесь передачи результата серверу";return;}if(MessageBox.Show(this,"Проверьте, что ценник или этикетка не были напечатаны. Отправить задание повторно?","Повторная печать",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;try{await api.Call($"print/jobs/{id}/retry",new());await RefreshQueue();}catch(Exception item){status.Text=item.Message;}}));queuePage.Controls.Add(Theme.CenterRow(q,60));
+  tabs.TabPages.Add(queuePage);var q=new FlowLayoutPanel{Dock=DockStyle.Top,Height=58};q.Controls.Add(Button("Обновить",async(_,_)=>{try{await RefreshQueue();}catch(Exception e){status.Text=e.Message;}}));q.Controls.Add(Button("Повторить прерванную печать",async(_,_)=>{if(busy||queue.SelectedItems.Count!=1)return;var id=long.Parse(queue.SelectedItems[0].Text);if(results.Any(r=>r.Id==id)){status.Text="Дождитесь передачи результата серверу";return;}if(MessageBox.Show(this,"Проверьте, что ценник или этикетка не были напечатаны. Отправить задание повторно?","Повторная печать",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;try{await api.Call($"print/jobs/{id}/retry",new(),"POST");await RefreshQueue();}catch(Exception item){status.Text=item.Message;}}));queuePage.Controls.Add(Theme.CenterRow(q,60));
   var settings=new TabPage("Настройки");var sections=new WorkspaceTabs(220,false){Dock=DockStyle.Fill};
   // Each section is a scrollable tab page holding a top-down panel that grows with its content.
   FlowLayoutPanel Section(string title,int col,int row,bool wide=false){var p=new TabPage(title);var viewport=new Panel{Dock=DockStyle.Fill};viewport.AutoScroll=true;var panel=new FlowLayoutPanel{AutoSize=true,Dock=DockStyle.Top,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new Padding(20,12,20,12)};viewport.Controls.Add(panel);p.Controls.Add(viewport);sections.TabPages.Add(p);return panel;}
@@ -312,8 +312,8 @@ public sealed class MainForm : Form {
   if(!connected){await OpenWorkspace();return;}
   // Results are uploaded oldest first. A 404 or 409 also drops the result. Any other error leaves
   // this and later results for the next tick, and the file is saved after each removal.
-  foreach(var result in results.ToArray()){try{await api.Call($"print/jobs/{result.Id}/result",new{status=result.Status,message=result.Message,completedAt=result.CompletedAtUtc});}catch(ApiFailure e) when(e.Status is 404 or 409){}results.Remove(result);Store.Save("pending-results.json",results);}
-  var claimed=await api.Call("print/claim",new{});var job=claimed["job"];
+  foreach(var result in results.ToArray()){try{await api.Call($"print/jobs/{result.Id}/result",new{status=result.Status,message=result.Message,completedAt=result.CompletedAtUtc},"POST");}catch(ApiFailure e) when(e.Status is 404 or 409){}results.Remove(result);Store.Save("pending-results.json",results);}
+  var claimed=await api.Call("print/claim",new{},"POST");var job=claimed["job"];
   if(job!=null){
    var id=job["id"]!.GetValue<long>();var kind=job["kind"]!.GetValue<string>();var values=job["payload"]!.AsObject().ToDictionary(p=>p.Key,p=>p.Value?.ToString()??"");
    // The job is recorded as SUBMITTING before printing, so a crash during Printer.Send leaves a
