@@ -32,7 +32,7 @@ public sealed class Api : IDisposable
     public Api(HttpMessageHandler? handler = null)
     {
         client = handler is null ? new HttpClient() : new HttpClient(handler);
-        client.BaseAddress = new Uri("https://api.example/api/v2/");
+        client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("VALDEVEL_API_URL") ?? "https://api.example/api/v2/");
         // A timeout surfaces as TaskCanceledException, which is caught below.
         client.Timeout = TimeSpan.FromSeconds(65);
     }
