@@ -73,7 +73,7 @@ public sealed class Editor : Form
         preview.MouseDown += (_, e) => Down(ToPaper(e.Location));
         preview.MouseMove += (_, e) => { if (e.Button == MouseButtons.Left) Drag(ToPaper(e.Location)); };
         preview.MouseUp += (_, _) => { if (handle != -2 && dragBounds != RectangleF.Empty) Changed(); dragBounds = RectangleF.Empty; };
-        fields.ItemCheck += (_, e) => BeginInvoke(new Action(() => Toggle(((FieldItem)fields.Items[e.Index]).Key, e.NewValue == CheckState.Checked)));
+        fields.ItemCheck += (_, e) => { if (!loading) BeginInvoke(new Action(() => Toggle(((FieldItem)fields.Items[e.Index]).Key, e.NewValue == CheckState.Checked))); };
         size.ValueChanged += (_, _) => Format(el => el.FontSize = (float)size.Value);
         bold.CheckedChanged += (_, _) => Format(el => el.Bold = bold.Checked);
         strike.CheckedChanged += (_, _) => Format(el => el.Strike = strike.Checked);

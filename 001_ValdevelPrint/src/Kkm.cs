@@ -49,6 +49,7 @@ public sealed partial class Kkm : IDisposable
         timer.Tick += Tick;
         account = config.AccountId;
         selected = config.CashboxId;
+        LastError = "";
     }
 
     public string? LastError { get; private set; }

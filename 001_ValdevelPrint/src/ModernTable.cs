@@ -11,6 +11,8 @@ public sealed class ModernTable : ListView
 
     public int StatusColumn { get; set; } = -1;
     public string EmptyText { get => empty.Text; set => empty.Text = value; }
+    // Control.DeviceDpi, which the column widths read, is missing from Mono's Windows Forms.
+    public new int DeviceDpi { get { using var g = CreateGraphics(); return (int)g.DpiX; } }
 
     public ModernTable()
     {

@@ -47,9 +47,9 @@ public static class Printer
         using var font = new Font(e.FontFamily, e.FontSize * 25.4f / 72, e.Bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.World);
         var alignment = e.Alignment == "center" ? StringAlignment.Center : e.Alignment == "right" ? StringAlignment.Far : StringAlignment.Near;
         using var format = new StringFormat(StringFormatFlags.LineLimit | (e.Field is "price" or "oldPrice" ? StringFormatFlags.NoWrap : 0)) { Alignment = alignment };
-        g.DrawString(text, font, Brushes.Black, box, format);
+        PageText.Draw(g, text, font, Brushes.Black, box, format);
         if (!e.Strike) return;
-        var size = g.MeasureString(text, font, box.Size, format);
+        var size = PageText.Measure(g, text, font, box.Size, format);
         var left = alignment == StringAlignment.Near ? box.Left : alignment == StringAlignment.Center ? box.Left + (box.Width - size.Width) / 2 : box.Right - size.Width;
         using var pen = new Pen(Color.Black, Math.Max(.25f, font.Size / 12));
         g.DrawLine(pen, left, box.Top + Math.Min(size.Height, box.Height) * .85f, left + Math.Min(size.Width, box.Width), box.Top + Math.Min(size.Height, box.Height) * .15f);

@@ -78,7 +78,7 @@ public static class ReceiptPrinter
     /// <summary>
     /// An empty string is measured as one space so blank lines still get a width.
     /// </summary>
-    static float Measure(Graphics g, string text, Font font) { using var format = Format(); return g.MeasureString(text.Length == 0 ? " " : text, font, PointF.Empty, format).Width; }
+    static float Measure(Graphics g, string text, Font font) { using var format = Format(); return PageText.Measure(g, text.Length == 0 ? " " : text, font, SizeF.Empty, format).Width; }
     internal static Layout Prepare(Graphics g, JsonArray source, int paperWidth, float width, bool duplicate, string logoPng = "", string advertising = "", bool branding = true)
     {
         // Rows without Order sort as 0. A missing Type or Value falls back to 0 and "", and a null
@@ -184,7 +184,7 @@ public static class ReceiptPrinter
         if (row.Type == 0)
         {
             using var format = Format();
-            g.DrawString(row.Text, row.Bold ? layout.Bold : layout.Normal, Brushes.Black, new PointF(x, y), format);
+            PageText.Draw(g, row.Text, row.Bold ? layout.Bold : layout.Normal, Brushes.Black, new RectangleF(x, y, 0, 0), format);
         }
         else if (row.Type == 2)
         {
@@ -222,9 +222,9 @@ public static class ReceiptPrinter
             var left = x + (layout.Width - textW - 23) / 2;
             g.DrawImage(logo, new Rectangle((int)left, (int)(y + 10), 17, 17), 0, 0, logo.Width, logo.Height, GraphicsUnit.Pixel, attributes);
             using var brandFormat = Format();
-            g.DrawString("VALDEVEL Склад", strong, Brushes.Black, new PointF(left + 23, y + 12), brandFormat);
-            g.DrawString(Footer, small, Brushes.Black, new RectangleF(x, y + 29, layout.Width, 15), center);
-            g.DrawString(Website, small, Brushes.Black, new RectangleF(x, y + 44, layout.Width, 11), center);
+            PageText.Draw(g, "VALDEVEL Склад", strong, Brushes.Black, new RectangleF(left + 23, y + 12, 0, 0), brandFormat);
+            PageText.Draw(g, Footer, small, Brushes.Black, new RectangleF(x, y + 29, layout.Width, 15), center);
+            PageText.Draw(g, Website, small, Brushes.Black, new RectangleF(x, y + 44, layout.Width, 11), center);
         }
     }
 

@@ -33,18 +33,23 @@ static class TemplateLayout
         if (text.Length == 0) return true;
         using var bmp = new Bitmap(1, 1);
         using var g = Graphics.FromImage(bmp);
-        g.PageUnit = GraphicsUnit.Millimeter;
-        using var f = new Font(e.FontFamily, e.FontSize, e.Bold ? FontStyle.Bold : FontStyle.Regular,
-            GraphicsUnit.Point);
+        // Measured in hundredths of a millimetre with the first line always laid out, as GDI+ does:
+        // libgdiplus rounds text sizes to whole page units and drops a first line taller than the frame.
+        using var f = new Font(e.FontFamily, e.FontSize * 2540 / 72, e.Bold ? FontStyle.Bold : FontStyle.Regular,
+            GraphicsUnit.World);
         // Price values are measured without wrapping, so a price that would need a second line
         // fails; LineLimit keeps a partly visible last line out of the character count.
         bool priceValue = e.Field is "price" or "oldPrice";
         using var sf = new StringFormat(StringFormatFlags.LineLimit
             | (priceValue ? StringFormatFlags.NoWrap : 0));
-        g.MeasureString(text, f, new SizeF(w, h), sf, out int chars, out _);
+        g.MeasureString(text, f, new SizeF(w * 100, LayoutHeight(f, h * 100)), sf, out int chars, out _);
         // Text fits only when every character was laid out inside the frame.
         return chars == text.Length;
     }
+
+    // A frame lower than two lines holds one line whatever its height, as GDI+ lays it out.
+    internal static float LayoutHeight(Font f, float height)
+        => Math.Max(height, 2 * f.Size * f.FontFamily.GetLineSpacing(f.Style) / f.FontFamily.GetEmHeight(f.Style) - 1);
 
     /// <summary>
     /// Only the distinct changed indices are checked for bounds and fit, with 0.01 slack at the
