@@ -132,7 +132,7 @@ public static class OneC
         // ArgumentList passes each item as a separate argument, so the runtime quotes paths that
         // contain spaces. The mode follows Location's priority, so server srv with reference shop
         // becomes /S srv\shop.
-        return new System.Diagnostics.ProcessStartInfo(platform.Path)
+        var info = new System.Diagnostics.ProcessStartInfo(platform.Path)
         {
             UseShellExecute = false,
             WorkingDirectory = Path.GetDirectoryName(platform.Path)!,
@@ -144,5 +144,10 @@ public static class OneC
                 "/Execute", Path.GetFullPath(bootstrap), "/C", "VALDEVEL_SETUP|" + family,
             },
         };
+        // On net48 the list only fills Arguments with Windows quoting; Mono on Unix splits Arguments
+        // by shell rules, so there each item is single-quoted to reach the process whole.
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+            info.Arguments = string.Join(" ", info.ArgumentList.Select(x => "'" + x.Replace("'", "'\\''") + "'"));
+        return info;
     }
 }
