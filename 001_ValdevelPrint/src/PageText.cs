@@ -41,4 +41,18 @@ static class PageText
 
     internal static void Draw(Graphics g, string text, Font font, Brush brush, RectangleF box, StringFormat format)
         => In(g, font, true, f => { g.DrawString(text, f, brush, Hundredths(f, box), format); return 0; });
+
+    /// <summary>
+    /// libgdiplus can't lay text out on a printer's surface, so a printed page is drawn in the given
+    /// unit on a 300 dpi bitmap, as the previews are, and placed on the page whole.
+    /// </summary>
+    internal static void OnBitmap(Graphics page, GraphicsUnit unit, SizeF size, Action<Graphics> draw)
+    {
+        var perInch = unit == GraphicsUnit.Millimeter ? 25.4f : 72;
+        using var picture = new Bitmap((int)Math.Ceiling(size.Width / perInch * 300), (int)Math.Ceiling(size.Height / perInch * 300));
+        picture.SetResolution(300, 300);
+        using (var g = Graphics.FromImage(picture)) { g.Clear(Color.White); g.PageUnit = unit; draw(g); }
+        page.PageUnit = unit;
+        page.DrawImage(picture, new RectangleF(PointF.Empty, size));
+    }
 }

@@ -113,10 +113,11 @@ public static class Printer
         document.DefaultPageSettings.PaperSize = new PaperSize("VALDEVEL " + t.Width + "x" + t.Height, (int)Math.Round(t.Width / 25.4 * 100), (int)Math.Round(t.Height / 25.4 * 100));
         document.PrintPage += (_, e) =>
         {
-            var g = e.Graphics!;
-            g.PageUnit = GraphicsUnit.Millimeter;
-            g.TranslateTransform(-e.PageSettings.HardMarginX * .254f, -e.PageSettings.HardMarginY * .254f);
-            Draw(g, t, values, false);
+            PageText.OnBitmap(e.Graphics!, GraphicsUnit.Millimeter, new(t.Width, t.Height), g =>
+            {
+                g.TranslateTransform(-e.PageSettings.HardMarginX * .254f, -e.PageSettings.HardMarginY * .254f);
+                Draw(g, t, values, false);
+            });
             e.HasMorePages = false;
         };
         document.Print();

@@ -236,6 +236,8 @@ public static class ReceiptPrinter
     internal static RectangleF ContentArea(int width, Rectangle bounds, RectangleF printable)
     {
         const float twoMm = 2 * Mm;
+        // Mono reports no printable area; the whole page counts then.
+        if (printable.IsEmpty) printable = bounds;
         var left = Math.Max(twoMm, printable.Left * .72f);
         var right = Math.Min(width * Mm - twoMm, printable.Right * .72f);
         var top = Math.Max(twoMm, printable.Top * .72f);
@@ -279,12 +281,16 @@ public static class ReceiptPrinter
         // This pass only measures; its layout is disposed here, and the page height is set so the
         // whole receipt fits. For example, 500 pt of rows plus two 5.67 pt margins and 1 pt give
         // 512.3 pt, which is 712 hundredths, clamped to 100–1200.
-        using (var measure = document.PrinterSettings.CreateMeasurementGraphics())
+        // Measured at the 300 dpi the pages are drawn at (PageText.OnBitmap).
+        using var sample = new Bitmap(1, 1);
+        sample.SetResolution(300, 300);
+        using (var measure = Graphics.FromImage(sample))
         {
             measure.PageUnit = GraphicsUnit.Point;
             var area = ContentArea(width, document.DefaultPageSettings.Bounds, document.DefaultPageSettings.PrintableArea);
             using var measured = Prepare(measure, source, width, area.Width, duplicate, logoPng, advertising, branding);
-            var bottom = Math.Max(2f * Mm, document.DefaultPageSettings.Bounds.Height * .72f - document.DefaultPageSettings.PrintableArea.Bottom * .72f);
+            var printable = document.DefaultPageSettings.PrintableArea;
+            var bottom = Math.Max(2f * Mm, printable.IsEmpty ? 0 : document.DefaultPageSettings.Bounds.Height * .72f - printable.Bottom * .72f);
             var height = (int)Math.Ceiling((measured.Height + area.Top + bottom + 1) * 100 / 72);
             document.DefaultPageSettings.PaperSize = new("VALDEVEL " + width + " мм", (int)Math.Round(width / 25.4 * 100), Math.Clamp(height, 100, 1200));
         }
@@ -295,15 +301,17 @@ public static class ReceiptPrinter
         {
             document.PrintPage += (_, e) =>
             {
-                var g = e.Graphics!; g.PageUnit = GraphicsUnit.Point;
+                PageText.OnBitmap(e.Graphics!, GraphicsUnit.Point, new(e.PageBounds.Width * .72f, e.PageBounds.Height * .72f), g =>
+                {
                 // Shifts the origin back by the hard margins so that ContentArea coordinates are
                 // measured from the physical paper edge.
                 g.TranslateTransform(-e.PageSettings.HardMarginX * .72f, -e.PageSettings.HardMarginY * .72f);
                 var area = ContentArea(width, e.PageBounds, e.PageSettings.PrintableArea);
-                // Built once, on the first page, with the printer's own Graphics, then reused on
-                // any later pages and disposed in the finally block.
+                // Built once, on the first page, then reused on any later pages and disposed in the
+                // finally block.
                 layout ??= Prepare(g, source, width, area.Width, duplicate, logoPng, advertising, branding);
                 e.HasMorePages = DrawPage(g, layout, area, ref index);
+                });
             };
             document.Print();
         }
