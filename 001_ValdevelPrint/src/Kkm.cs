@@ -20,7 +20,7 @@ public sealed partial class Kkm : IDisposable
     private readonly System.Windows.Forms.ComboBox boxes = new() { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
     private readonly System.Windows.Forms.ComboBox printer = new() { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
     private readonly System.Windows.Forms.ComboBox width = new() { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
-    private readonly ModernTable history = new();
+    private readonly ModernTable history = new() { Dock = System.Windows.Forms.DockStyle.Fill, StatusColumn = 5, EmptyText = "Чеков за выбранный период нет" };
     private readonly System.Windows.Forms.DateTimePicker from = new() { Format = System.Windows.Forms.DateTimePickerFormat.Short };
     private readonly System.Windows.Forms.DateTimePicker to = new() { Format = System.Windows.Forms.DateTimePickerFormat.Short };
     private readonly System.Windows.Forms.TextBox amount = new();

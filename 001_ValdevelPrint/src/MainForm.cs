@@ -200,7 +200,8 @@ public sealed class MainForm : Form {
  /// </summary>
  private void BuildWorkspace()
  {
-  tabs.TabPages.Clear(); BuildHome(); var queuePage = new TabPage("Очередь печати"){Padding=new Padding(20),UseVisualStyleBackColor=false,BackColor=Color.White};
+  // Deselecting first keeps Mono from selecting a removed page when the focus was on it.
+  tabs.SelectedIndex=-1; tabs.TabPages.Clear(); BuildHome(); var queuePage = new TabPage("Очередь печати"){Padding=new Padding(20),UseVisualStyleBackColor=false,BackColor=Color.White};
   queue.Columns.Clear();queue.Columns.Add("№",70);queue.Columns.Add("Товар",310);queue.Columns.Add("Шаблон",155);queue.Columns.Add("Состояние",220);
   // Column widths scale with DeviceDpi/96, and the product column takes the remaining width, at
   // least 210 at 96 dpi. Example at 96 dpi with a client width of 900: usable 898, product
@@ -276,7 +277,7 @@ public sealed class MainForm : Form {
  {
   // The login panel is re-centred on each resize, keeping at least 16 pixels from the left and 20
   // from the top.
-  tabs.TabPages.Clear(); var page=new TabPage("Вход"); var panel=new FlowLayoutPanel{Width=420,Height=300,FlowDirection=FlowDirection.TopDown,Padding=new Padding(36),WrapContents=false}; page.Resize+=(_,_)=>panel.Location=new Point(Math.Max(16,(page.ClientSize.Width-panel.Width)/2),Math.Max(20,(page.ClientSize.Height-panel.Height)/2-30));
+  tabs.SelectedIndex=-1; tabs.TabPages.Clear(); var page=new TabPage("Вход"); var panel=new FlowLayoutPanel{Width=420,Height=300,FlowDirection=FlowDirection.TopDown,Padding=new Padding(36),WrapContents=false}; page.Resize+=(_,_)=>panel.Location=new Point(Math.Max(16,(page.ClientSize.Width-panel.Width)/2),Math.Max(20,(page.ClientSize.Height-panel.Height)/2-30));
   var login=new TextBox{Width=300}; var password=new TextBox{Width=300,UseSystemPasswordChar=true};
   panel.Controls.Add(new Label{Text="Логин",AutoSize=true});
   panel.Controls.Add(Theme.Input(login,300));
