@@ -46,11 +46,13 @@ static class PageText
     /// libgdiplus can't lay text out on a printer's surface, so a printed page is drawn in the given
     /// unit on a 300 dpi bitmap, as the previews are, and placed on the page whole.
     /// </summary>
+    internal const float Dpi = 300;
+
     internal static void OnBitmap(Graphics page, GraphicsUnit unit, SizeF size, Action<Graphics> draw)
     {
         var perInch = unit == GraphicsUnit.Millimeter ? 25.4f : 72;
-        using var picture = new Bitmap((int)Math.Ceiling(size.Width / perInch * 300), (int)Math.Ceiling(size.Height / perInch * 300));
-        picture.SetResolution(300, 300);
+        using var picture = new Bitmap((int)Math.Ceiling(size.Width / perInch * Dpi), (int)Math.Ceiling(size.Height / perInch * Dpi));
+        picture.SetResolution(Dpi, Dpi);
         using (var g = Graphics.FromImage(picture)) { g.Clear(Color.White); g.PageUnit = unit; draw(g); }
         page.PageUnit = unit;
         page.DrawImage(picture, new RectangleF(PointF.Empty, size));

@@ -228,6 +228,8 @@ public static class ReceiptPrinter
         }
     }
 
+    // Mono reports no printable area; the whole page counts then.
+    static RectangleF Printable(Rectangle bounds, RectangleF printable) => printable.IsEmpty ? bounds : printable;
     /// <summary>
     /// Converts the printable area from hundredths of an inch to points. It keeps at least 2 mm on
     /// every side, with the right edge limited by the paper width in millimetres. The area never
@@ -236,8 +238,7 @@ public static class ReceiptPrinter
     internal static RectangleF ContentArea(int width, Rectangle bounds, RectangleF printable)
     {
         const float twoMm = 2 * Mm;
-        // Mono reports no printable area; the whole page counts then.
-        if (printable.IsEmpty) printable = bounds;
+        printable = Printable(bounds, printable);
         var left = Math.Max(twoMm, printable.Left * .72f);
         var right = Math.Min(width * Mm - twoMm, printable.Right * .72f);
         var top = Math.Max(twoMm, printable.Top * .72f);
@@ -281,16 +282,15 @@ public static class ReceiptPrinter
         // This pass only measures; its layout is disposed here, and the page height is set so the
         // whole receipt fits. For example, 500 pt of rows plus two 5.67 pt margins and 1 pt give
         // 512.3 pt, which is 712 hundredths, clamped to 100–1200.
-        // Measured at the 300 dpi the pages are drawn at (PageText.OnBitmap).
+        // Measured at the resolution the pages are drawn at (PageText.OnBitmap).
         using var sample = new Bitmap(1, 1);
-        sample.SetResolution(300, 300);
+        sample.SetResolution(PageText.Dpi, PageText.Dpi);
         using (var measure = Graphics.FromImage(sample))
         {
             measure.PageUnit = GraphicsUnit.Point;
             var area = ContentArea(width, document.DefaultPageSettings.Bounds, document.DefaultPageSettings.PrintableArea);
             using var measured = Prepare(measure, source, width, area.Width, duplicate, logoPng, advertising, branding);
-            var printable = document.DefaultPageSettings.PrintableArea;
-            var bottom = Math.Max(2f * Mm, printable.IsEmpty ? 0 : document.DefaultPageSettings.Bounds.Height * .72f - printable.Bottom * .72f);
+            var bottom = Math.Max(2f * Mm, document.DefaultPageSettings.Bounds.Height * .72f - Printable(document.DefaultPageSettings.Bounds, document.DefaultPageSettings.PrintableArea).Bottom * .72f);
             var height = (int)Math.Ceiling((measured.Height + area.Top + bottom + 1) * 100 / 72);
             document.DefaultPageSettings.PaperSize = new("VALDEVEL " + width + " мм", (int)Math.Round(width / 25.4 * 100), Math.Clamp(height, 100, 1200));
         }
