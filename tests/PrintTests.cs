@@ -158,6 +158,19 @@ public class PrintRules
     }
 
     [Fact]
+    public void AReloadWhileTheFormIsDisabledKeepsTheTickedAvailableDevices() => Repo.OnUiThread(() =>
+    {
+        using var form = new Form();
+        var picker = new DevicePicker();
+        form.Controls.Add(picker);
+        picker.SetDevices([new DeviceChoice(1, "One", true), new DeviceChoice(2, "Two", false), new DeviceChoice(3, "Busy", true, false, "Other")]);
+        form.Enabled = false;
+        picker.SetDevices([new DeviceChoice(1, "One", false), new DeviceChoice(2, "Two", false), new DeviceChoice(3, "Busy", true, false, "Other")], true);
+        Assert.Equal([1], picker.SelectedIds);
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public void LogoIsStoredAsABlackAndWhitePngAndOtherFilesAreRefused()
     {
         var dir = Repo.Temp();

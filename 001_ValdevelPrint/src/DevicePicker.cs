@@ -20,9 +20,11 @@ public sealed class DevicePicker : FlowLayoutPanel
     private readonly Dictionary<int, CheckBox> checks = [];
 
     /// <summary>
-    /// Disabled boxes never count, so unavailable devices are never reported as selected.
+    /// Boxes of unavailable devices never count, so those devices are never reported as selected.
+    /// Availability is kept in each box's Tag, not read from Enabled, which is also false while the
+    /// form is disabled, as Mono does to other forms during a modal dialog.
     /// </summary>
-    public int[] SelectedIds => [.. checks.Where(p => p.Value.Checked && p.Value.Enabled).Select(p => p.Key)];
+    public int[] SelectedIds => [.. checks.Where(p => p.Value.Checked && p.Value.Tag is true).Select(p => p.Key)];
 
     public DevicePicker()
     {
@@ -65,6 +67,7 @@ public sealed class DevicePicker : FlowLayoutPanel
                 Text = device.Name,
                 Dock = DockStyle.Fill,
                 Enabled = device.Available,
+                Tag = device.Available,
                 Checked = device.Available && (preserve && render.Contains(device.Id) ? oldChoice.Contains(device.Id) : device.Selected),
                 AutoEllipsis = true
             };
