@@ -5,7 +5,9 @@ tokens, stations, devices and their print jobs, cashboxes with shifts, checks an
 Besides the paths VALDEVEL Print calls, two stub-only calls feed jobs as a store's handheld or till
 would: POST /stub/print-jobs {kind, deviceId, payload} and POST /stub/receipts {kind, cashboxId,
 payload}. Usage: python3 stubs/server.py [port]   (client id/secret: VALDEVEL_STUB_CLIENT /
-VALDEVEL_STUB_SECRET, default demo / demo-secret)."""
+VALDEVEL_STUB_SECRET, default demo / demo-secret). The whole state is kept in the file
+VALDEVEL_STUB_STATE (default /tmp/valdevel-stub-state.json), loaded at start and saved after each
+changing request, so a restart continues where it stopped; delete the file to start afresh."""
 import json, os, re, secrets, sys, threading
 from datetime import datetime, timedelta, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -22,6 +24,27 @@ account = {"id": 1001, "mode": "WEBKASSA", "version": os.environ.get("VALDEVEL_S
 cashboxes = {1: {"number": "SWK00000001", "rn": "010101234567", "station": None, "shifts": []},
              2: {"number": "SWK00000002", "rn": "010101234568", "station": None, "shifts": []}}
 receipts = {}  # fiscal (WEBKASSA) and trade (TRADE) receipt jobs by id
+STATE = os.environ.get("VALDEVEL_STUB_STATE", "/tmp/valdevel-stub-state.json")
+
+
+def save():
+    with open(STATE + ".tmp", "w", encoding="utf-8") as f:
+        json.dump({"tokens": tokens, "devices": devices, "jobs": jobs, "account": account, "cashboxes": cashboxes,
+                   "receipts": receipts}, f, ensure_ascii=False, default=datetime.isoformat)
+    os.replace(STATE + ".tmp", STATE)
+
+
+def load():
+    with open(STATE, encoding="utf-8") as f:
+        state = json.load(f)
+    tokens.update(state["tokens"])
+    receipts.update(state["receipts"])
+    account.update(state["account"], version=account["version"])
+    for name, target in (("devices", devices), ("jobs", jobs), ("cashboxes", cashboxes)):  # JSON keeps int ids as strings
+        target.clear()
+        target.update({int(k): v for k, v in state[name].items()})
+    for job in jobs.values():
+        job["completedAt"] = job["completedAt"] and datetime.fromisoformat(job["completedAt"])
 
 
 class Fail(Exception):
@@ -394,6 +417,8 @@ class Handler(BaseHTTPRequestHandler):
             body = json.loads(self.rfile.read(length) or b"{}") if length else {}
             with lock:
                 reply, status = route(self, method, match[1] if match else "", parse_qs(url.query), body or {}), 200
+                if method != "GET":
+                    save()
         except Fail as e:
             reply, status = {"detail": e.detail}, e.status
         except (ValueError, KeyError, TypeError, AttributeError) as e:
@@ -413,5 +438,7 @@ class Handler(BaseHTTPRequestHandler):
 
 if __name__ == "__main__":
     port = int(sys.argv[1]) if len(sys.argv) > 1 else 8765
+    if os.path.exists(STATE):
+        load()
     print(f"VALDEVEL API stand-in on http://127.0.0.1:{port}/api/v2/", flush=True)
     ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()

@@ -79,7 +79,7 @@ static class Repo
     }
 }
 
-/// <summary>stubs/server.py on a free port, with the app's settings in a fresh folder.</summary>
+/// <summary>stubs/server.py on a free port with a fresh state file, and the app's settings in a fresh folder.</summary>
 sealed class StubServer : IDisposable
 {
     readonly Process process;
@@ -91,7 +91,9 @@ sealed class StubServer : IDisposable
         listener.Start();
         var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repo.Stubs, "server.py")}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var info = new ProcessStartInfo("python3", $"\"{Path.Combine(Repo.Stubs, "server.py")}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true };
+        info.EnvironmentVariables["VALDEVEL_STUB_STATE"] = Path.Combine(Repo.Temp(), "state.json");
+        process = Process.Start(info)!;
         Url = $"http://127.0.0.1:{port}/api/v2/";
         for (var i = 0; i < 100; i++)
         {
