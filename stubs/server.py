@@ -427,6 +427,9 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(data)))
+        # Each connection serves one request; saying so keeps Mono's client from sending the next
+        # request on it while it closes.
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(data)
 
