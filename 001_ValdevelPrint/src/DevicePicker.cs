@@ -85,6 +85,8 @@ public sealed class DevicePicker : FlowLayoutPanel
                     ForeColor = Color.FromArgb(160, 103, 20),
                     Cursor = Cursors.Help
                 };
+                // The label does not dispose a font it was given.
+                var font = warning.Font; warning.Disposed += (_, _) => font.Dispose();
                 tip.SetToolTip(warning, $"ТСД используется в другом Windows-приложении: {device.UsedBy}");
                 row.Controls.Add(warning);
             }

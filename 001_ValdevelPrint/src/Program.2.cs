@@ -67,8 +67,9 @@ static class Program
                 Printer.Draw(g,pair.Value,new(){["name"]="Кофе зерновой, 250 г",["price"]="2 490.00",["oldPrice"]="2 990.00",["barcode"]="4601234567893",["article"]="A-102",["store"]="VALDEVEL Market",["unit"]="шт",["currency"]="₸"},false);
                 image.Save(Path.Combine(args[1],pair.Key+".png"));
                 var stockPath=Path.Combine(args[1],"stock");Directory.CreateDirectory(stockPath);
-                // A second pass uses plain integer prices and saves into the stock subfolder.
-                Printer.Draw(g,pair.Value,new(){["name"]="Кофе зерновой, 250 г",["price"]="2490",["oldPrice"]="2990",["barcode"]="4601234567893",["article"]="A-102",["store"]="VALDEVEL Market",["unit"]="шт",["currency"]="₸"},false);
+                // A second pass uses plain integer prices on a cleared bitmap and saves into the stock
+                // subfolder.
+                g.Clear(Color.White);Printer.Draw(g,pair.Value,new(){["name"]="Кофе зерновой, 250 г",["price"]="2490",["oldPrice"]="2990",["barcode"]="4601234567893",["article"]="A-102",["store"]="VALDEVEL Market",["unit"]="шт",["currency"]="₸"},false);
                 image.Save(Path.Combine(stockPath,pair.Key+".png"));
                 using Editor editor=new(pair.Value,pair.Key);editor.Opacity=0;editor.ShowInTaskbar=false;editor.Show();Application.DoEvents();using Bitmap snap=new(editor.Width,editor.Height);editor.DrawToBitmap(snap,new(0,0,editor.Width,editor.Height));snap.Save(Path.Combine(args[1],pair.Key+"-editor.png"));editor.Close();
             }

@@ -99,12 +99,13 @@ internal static class TemplateVerification
             reloaded.CustomText2 != "Рақмет!" || reloaded.LogoPng != logo ||
             reloaded.Elements[0].Alignment != "center")
             throw new("Template roundtrip lost options");
-        // Drawing happens on a 203 dpi bitmap with millimetre page units.
+        // Drawing happens on a 203 dpi bitmap with point page units, the unit of the layout width
+        // and the crop below.
         using var receiptImage = new Bitmap(640, 1800);
         receiptImage.SetResolution(203, 203);
         using var receiptGraphics = Graphics.FromImage(receiptImage);
         receiptGraphics.Clear(Color.White);
-        receiptGraphics.PageUnit = GraphicsUnit.Millimeter;
+        receiptGraphics.PageUnit = GraphicsUnit.Point;
         var receiptData = new System.Text.Json.Nodes.JsonArray
         {
             new System.Text.Json.Nodes.JsonObject { ["Order"] = 0, ["Type"] = 0, ["Value"] = "ИТОГО: 2490.50" }

@@ -60,6 +60,8 @@ public static class Theme
         // A flat combo box gets a fixed 240 px drop-down list height.
         if (input is ComboBox combo) { combo.FlatStyle = FlatStyle.Flat; combo.IntegralHeight = false; combo.DropDownHeight = 240; }
         input.Dock = DockStyle.Fill;
+        // The outline colour follows the editor's focus.
+        input.Enter += (_, _) => surface.Invalidate(); input.Leave += (_, _) => surface.Invalidate();
         surface.Controls.Add(input);
         return surface;
     }
@@ -274,7 +276,7 @@ public sealed class WorkspaceTabs : TabControl
         Navigation.Resize += (_, _) => CenterNavigation();
         row.SizeChanged += (_, _) => CenterNavigation();
         ControlAdded += (_, _) => Rebuild();
-        ControlRemoved += (_, _) => Rebuild();
+        ControlRemoved += (_, e) => Rebuild(e.Control as TabPage);
         SelectedIndexChanged += (_, _) => UpdateSelection();
     }
 
@@ -314,13 +316,15 @@ public sealed class WorkspaceTabs : TabControl
 
     /// <summary>
     /// Old buttons are removed and disposed before one button is created per page. Each button's
-    /// Tag holds its page.
+    /// Tag holds its page. A page being removed is left out, as TabPages may still hold it while
+    /// ControlRemoved runs.
     /// </summary>
-    private void Rebuild()
+    private void Rebuild(TabPage? removed = null)
     {
         row.SuspendLayout();
         while (row.Controls.Count > 0) { var old = row.Controls[0]; row.Controls.Remove(old); old.Dispose(); }
-        foreach (TabPage page in TabPages)
+        var pages = TabPages.Cast<TabPage>().Where(page => page != removed).ToList();
+        foreach (var page in pages)
         {
             var button = new NavigationButton
             { Text = page.Text, Tag = page, Sidebar = sidebar,
@@ -335,7 +339,7 @@ public sealed class WorkspaceTabs : TabControl
         row.ResumeLayout(true);
         // A horizontal strip with a single page or none is hidden, but the sidebar is always
         // shown.
-        Navigation.Visible = sidebar || TabCount > 1;
+        Navigation.Visible = sidebar || pages.Count > 1;
         UpdateSelection();
         CenterNavigation();
     }
