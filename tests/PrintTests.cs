@@ -13,7 +13,7 @@ public class PrintJobs
         Assert.Equal(0, Repo.Run("VALDEVEL.Print.exe", "--verify-templates", dir));
         foreach (var name in new[] { "LABEL.png", "PRICE_TAG.png", "PROMO_TAG.png", "LABEL-editor.png", "receipts/verified.txt", "editor-layout/result.txt" })
             Assert.True(File.Exists(Path.Combine(dir, name)), name);
-        // The branded receipt is drawn inside its picture, not past its edges.
+        // Drawn in the wrong unit, the branded receipt lands past its picture and leaves it blank.
         using var receipt = new Bitmap(Path.Combine(dir, "branding", "branded-receipt.png"));
         Assert.Contains(Enumerable.Range(0, receipt.Width * receipt.Height), i => receipt.GetPixel(i % receipt.Width, i / receipt.Width).R < 128);
     }
