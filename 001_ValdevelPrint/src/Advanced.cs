@@ -11,8 +11,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZXing;
-using ZXing.Common;
 namespace Valdevel.Print;
 public class Element {
   [DisplayName("Ширина, мм")] public float Width { get; set; }

@@ -7,10 +7,7 @@
  * crash never loses track of a job. Most actions end in RefreshHome, which redraws the dashboard
  * from the shared fields: connection state, error texts, print counts and the Kkm summary.
  */
-using System.Text.Json.Nodes;
-using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
-using System.Drawing.Text;
 using Microsoft.Win32;
 namespace Valdevel.Print;
 public sealed class MainForm : Form {

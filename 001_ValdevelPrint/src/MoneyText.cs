@@ -2,13 +2,6 @@
  * Rounds money to whole units, with midpoints away from zero, and separates thousands with spaces.
  * For example, 2490.5 becomes "2 491".
  */
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using ZXing;
-using ZXing.Common;
-using ZXing.QrCode;
-
 namespace Valdevel.Print;
 
 /// <summary>Whole-unit money formatting with space-separated thousands.</summary>

@@ -3,7 +3,6 @@
  * become ApiFailure exceptions with Russian messages. A timeout or a lost connection is reported
  * as status 503.
  */
-using System.Threading;
 using System.Text;
 using System.Net.Http;
 using System.Text.Json;

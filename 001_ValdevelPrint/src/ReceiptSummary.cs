@@ -1,10 +1,6 @@
 /*
  * Bundles receipt counts and money totals into one immutable value.
  */
-using System.Drawing.Printing;
-using System.Text.Json;
-using System.Windows.Forms;
-
 namespace Valdevel.Print;
 
 /// <summary>

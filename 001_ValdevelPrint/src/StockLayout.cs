@@ -3,8 +3,6 @@
  * nothing.
  */
 using System.Drawing;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 namespace Valdevel.Print;
 public static class StockLayout
 {

@@ -5,7 +5,6 @@
  * any row was not drawn, and saves a cropped PNG.
  */
 using System.Text.Json.Nodes;
-using Valdevel.Print;
 
 namespace Valdevel.Print;
 

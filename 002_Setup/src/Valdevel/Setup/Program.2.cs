@@ -8,7 +8,6 @@
  */
 using System.Diagnostics;
 using System.Drawing;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace Valdevel.Setup;
