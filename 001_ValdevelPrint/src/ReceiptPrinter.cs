@@ -7,33 +7,11 @@
  * widest text line, wraps text and gives every row its height. All layout is in points, while
  * printer bounds arrive in hundredths of an inch and are scaled by 0.72.
  */
+using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using ZXing;
-using ZXing.Common;
-using StringAlignment = System.Drawing.StringAlignment;
-using StringFormat = System.Drawing.StringFormat;
-using StringFormatFlags = System.Drawing.StringFormatFlags;
-using StringTrimming = System.Drawing.StringTrimming;
-using Font = System.Drawing.Font;
-using FontStyle = System.Drawing.FontStyle;
-using GraphicsUnit = System.Drawing.GraphicsUnit;
-using Icon = System.Drawing.Icon;
-using Image = System.Drawing.Image;
-using Rectangle = System.Drawing.Rectangle;
-using RectangleF = System.Drawing.RectangleF;
-using PointF = System.Drawing.PointF;
-using Bitmap = System.Drawing.Bitmap;
-using Brushes = System.Drawing.Brushes;
-using Graphics = System.Drawing.Graphics;
-using Pen = System.Drawing.Pen;
-using Color = System.Drawing.Color;
-using ImageAttributes = System.Drawing.Imaging.ImageAttributes;
-using ColorMatrix = System.Drawing.Imaging.ColorMatrix;
-using MemoryStream = System.IO.MemoryStream;
-using Convert = System.Convert;
-using Math = System.Math;
 
 namespace Valdevel.Print;
 
