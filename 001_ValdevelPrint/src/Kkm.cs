@@ -382,8 +382,7 @@ public sealed partial class Kkm : IDisposable
 
         void Resize()
         {
-            const int columnGap = 24;
-            const int gap = columnGap;
+            const int gap = 24;
             var viewportWidth = parent.Parent == null ? 850 : parent.Parent.ClientSize.Width;
             var available = Math.Max(280, viewportWidth - parent.Padding.Horizontal - gap);
             var each = available >= 600 ? (available - 2 * (gap / 2)) / 2 : available;
@@ -808,8 +807,8 @@ public sealed partial class Kkm : IDisposable
         {
             if (r.Kind == "TRADE")
             {
-                var returnd = await api.Call($"print/trade-receipts/jobs/{r.Id}/return", new { payload = r.Payload }, "POST");
-                r.ReturnId = returnd!["id"]!.ToString();
+                var tradeReturn = await api.Call($"print/trade-receipts/jobs/{r.Id}/return", new { payload = r.Payload }, "POST");
+                r.ReturnId = tradeReturn!["id"]!.ToString();
                 Save(r);
                 status("Возврат товарного чека добавлен в очередь");
                 ShowHistory();
@@ -824,9 +823,9 @@ public sealed partial class Kkm : IDisposable
             var number = Text(first, "CheckNumber").Length > 0 ? Text(first, "CheckNumber") : Text(first, "Number");
             var cashbox = Text(first["Cashbox"], "RegistrationNumber").Length > 0 ? Text(first["Cashbox"], "RegistrationNumber") : Text(first, "CashboxRegistrationNumber");
             var offline = first["OfflineMode"]?.GetValue<bool>() ?? first["IsOffline"]?.GetValue<bool>() ?? false;
-            var returnd2 = await api.Call($"print/webkassa/jobs/{r.Id}/return",
+            var webkassaReturn = await api.Call($"print/webkassa/jobs/{r.Id}/return",
                 new { payload = r.Payload, basis = new { DateTime = date, Total = total, CheckNumber = number, RegistrationNumber = cashbox, IsOffline = offline } }, "POST");
-            r.ReturnId = returnd2!["id"]!.ToString();
+            r.ReturnId = webkassaReturn!["id"]!.ToString();
             Save(r);
             status("Возврат добавлен в очередь");
             ShowHistory();
@@ -1145,8 +1144,8 @@ public sealed partial class Kkm : IDisposable
                 foreach (var payment in payments)
                 {
                     var type = Text(payment, "Type");
-                    var payment2 = type switch { "0" => "Қолма-қол / Наличные", "1" => "Карта", "4" => "Мобильный платёж", _ => "Төлем / Оплата " + type };
-                    Add(payment2 + ": " + Number(payment, "Sum"));
+                    var method = type switch { "0" => "Қолма-қол / Наличные", "1" => "Карта", "4" => "Мобильный платёж", _ => "Төлем / Оплата " + type };
+                    Add(method + ": " + Number(payment, "Sum"));
                 }
             foreach (var (field, label) in new (string field, string label)[]
             {
