@@ -525,8 +525,7 @@ public sealed partial class Kkm : IDisposable
         try
         {
             history.Items.Clear();
-            decimal parsed;
-            decimal? exact = decimal.TryParse(amount.Text.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out parsed) ? parsed : null;
+            decimal? exact = decimal.TryParse(amount.Text.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
             foreach (var r in Receipts().OrderByDescending(r => r.Created))
             {
                 var d = ReceiptDate(r);

@@ -180,7 +180,7 @@ public sealed class MainForm : Form {
  /// Settings and unsent print results are loaded from local JSON files, with empty defaults when
  /// the files are absent.
  /// </summary>
- private readonly Config config = Store.Load<Config>("settings.json", new());private readonly Api api=new(null);private readonly List<LocalResult> results=Store.Load<List<LocalResult>>("pending-results.json", []);
+ private readonly Config config = Store.Load<Config>("settings.json", new());private readonly Api api=new();private readonly List<LocalResult> results=Store.Load<List<LocalResult>>("pending-results.json", []);
  /// <summary>
  /// The timer fires Poll every 4 seconds once started in the Shown handler.
  /// </summary>

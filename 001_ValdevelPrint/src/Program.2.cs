@@ -28,7 +28,7 @@ static class Program
             MessageBox.Show("VALDEVEL Печать уже запущена. Откройте её значок возле часов.");return;
         }
         ApplicationConfiguration.Initialize();
-        if(args.Length==2&&args[0]=="--verify-templates")
+        if(verify)
         {
             Directory.CreateDirectory(args[1]);
             ZReportVerification.Run(Path.Combine(args[1],"z-reports"));

@@ -38,10 +38,7 @@ public static class ReceiptPrinter
     /// columns stay aligned. For example "1500.00" becomes "   1500". A number glued to a letter,
     /// dot or comma, or followed by more digits, is left alone.
     /// </summary>
-    internal static string DisplayText(string text) => Regex.Replace(text, @"(?<![\w.,])(-?\d+[.,]00)(?![\d.,])", m => {
-        var value = m.Value;
-        return value[..^3].PadLeft(m.Length);
-    });
+    internal static string DisplayText(string text) => Regex.Replace(text, @"(?<![\w.,])(-?\d+[.,]00)(?![\d.,])", m => m.Value[..^3].PadLeft(m.Length));
     /// <summary>
     /// A typographic format with no wrapping or trimming that counts trailing spaces, so measured
     /// and drawn widths of padded lines agree.

@@ -49,12 +49,12 @@ static class ReceiptPrinterVerification
           : "САТУ / ПРОДАЖА", true);
         add(kind == "trade" ? "Нефискальный чек" : "Образец — не фискальный чек");
         add("1. Кофе в зёрнах, 250 г");
-        add($"{"2 шт × 2490,00"}");
-        add($"{"Стоимость".PadRight(columns - 7)}{"4980,00"}");
+        add("2 шт × 2490,00");
+        add($"{"Стоимость".PadRight(columns - 7)}4980,00");
         add("2. Очень длинное название товара для проверки переноса без потери данных и обрезки");
         add("1 шт × 1260,00");
         add(new string('-', columns));
-        add($"{"БАРЛЫҒЫ / ИТОГО:".PadRight(columns - 7)}{"6240,00"}", true);
+        add($"{"БАРЛЫҒЫ / ИТОГО:".PadRight(columns - 7)}6240,00", true);
         add("Картой");
         if (kind != "trade") add("https://tsd.example/", false, 2);
         return lines;
