@@ -68,7 +68,7 @@ public sealed class Editor : Form
         Theme.Apply(this);
         preview.BackColor = Theme.Background;
 
-        preview.Paint += (_, e) => Paint(e.Graphics);
+        preview.Paint += (_, e) => DrawPreview(e.Graphics);
         preview.Resize += (_, _) => preview.Invalidate();
         preview.MouseDown += (_, e) => Down(ToPaper(e.Location));
         preview.MouseMove += (_, e) => { if (e.Button == MouseButtons.Left) Drag(ToPaper(e.Location)); };
@@ -109,24 +109,24 @@ public sealed class Editor : Form
         return [selected, .. other];
     }
 
-    private float Scale => Math.Max(.1f, Math.Min((preview.ClientSize.Width - 40) / template.Width, (preview.ClientSize.Height - 40) / template.Height));
-    private RectangleF Paper => new((preview.ClientSize.Width - template.Width * Scale) / 2, (preview.ClientSize.Height - template.Height * Scale) / 2, template.Width * Scale, template.Height * Scale);
-    private PointF ToPaper(Point p) => new((p.X - Paper.X) / Scale, (p.Y - Paper.Y) / Scale);
+    private float Zoom => Math.Max(.1f, Math.Min((preview.ClientSize.Width - 40) / template.Width, (preview.ClientSize.Height - 40) / template.Height));
+    private RectangleF Paper => new((preview.ClientSize.Width - template.Width * Zoom) / 2, (preview.ClientSize.Height - template.Height * Zoom) / 2, template.Width * Zoom, template.Height * Zoom);
+    private PointF ToPaper(Point p) => new((p.X - Paper.X) / Zoom, (p.Y - Paper.Y) / Zoom);
 
-    private void Paint(Graphics g)
+    private void DrawPreview(Graphics g)
     {
         var paper = Paper;
         g.FillRectangle(Brushes.White, paper);
         g.DrawRectangle(Pens.Silver, paper.X, paper.Y, paper.Width, paper.Height);
         var state = g.Save();
         g.TranslateTransform(paper.X, paper.Y);
-        g.ScaleTransform(Scale, Scale);
+        g.ScaleTransform(Zoom, Zoom);
         Printer.Draw(g, template, TemplateLayout.Preview, true, selected);
         using (var red = new Pen(Color.Red, .5f))
             foreach (var i in conflicts) { var b = template.Elements[i].Bounds(template); g.DrawRectangle(red, b.X, b.Y, b.Width, b.Height); }
         if (selected >= 0)
             foreach (var corner in Corners(template.Elements[selected].Bounds(template)))
-                g.FillRectangle(Brushes.Teal, corner.X - 4 / Scale, corner.Y - 4 / Scale, 8 / Scale, 8 / Scale);
+                g.FillRectangle(Brushes.Teal, corner.X - 4 / Zoom, corner.Y - 4 / Zoom, 8 / Zoom, 8 / Zoom);
         g.Restore(state);
     }
 
@@ -140,7 +140,7 @@ public sealed class Editor : Form
         {
             var corners = Corners(template.Elements[selected].Bounds(template));
             for (var i = 0; i < corners.Length; i++)
-                if (Math.Abs(corners[i].X - p.X) * Scale <= 6 && Math.Abs(corners[i].Y - p.Y) * Scale <= 6) handle = i * 2;
+                if (Math.Abs(corners[i].X - p.X) * Zoom <= 6 && Math.Abs(corners[i].Y - p.Y) * Zoom <= 6) handle = i * 2;
         }
         if (handle < 0)
         {
@@ -254,7 +254,7 @@ public sealed class Editor : Form
         var image = new Bitmap(Math.Max(1, preview.ClientSize.Width), Math.Max(1, preview.ClientSize.Height));
         using var g = Graphics.FromImage(image);
         g.Clear(preview.BackColor);
-        Paint(g);
+        DrawPreview(g);
         return image;
     }
 
